@@ -1,0 +1,52 @@
+using UnityEngine;
+
+/// <summary>
+/// Plays the assigned source on loop; Stop, Resume and Fade assume audioSource is assigned.
+/// </summary>
+public class BGMController : MonoBehaviour
+{
+    public AudioSource audioSource;
+
+    void Start()
+    {
+        if (audioSource != null)
+        {
+            audioSource.loop = true;
+            audioSource.Play();
+        }
+    }
+
+    public void StopBGM()
+    {
+        if (audioSource.isPlaying)
+            audioSource.Stop();
+    }
+
+    public void ResumeBGM()
+    {
+        if (!audioSource.isPlaying)
+            audioSource.Play();
+    }
+    public void FadeOut(float duration = 2.0f)
+    {
+        // Overlapping fades each capture their own start volume.
+        StartCoroutine(FadeOutCoroutine(duration));
+    }
+
+    System.Collections.IEnumerator FadeOutCoroutine(float duration)
+    {
+        float startVol = audioSource.volume;
+        float time = 0;
+
+        while (time < duration)
+        {
+            audioSource.volume = Mathf.Lerp(startVol, 0, time / duration);
+            time += Time.deltaTime;
+            yield return null;
+        }
+
+        audioSource.Stop();
+        // Volume is restored after stopping so a later ResumeBGM plays at full level.
+        audioSource.volume = startVol;
+    }
+}
