@@ -329,8 +329,6 @@ public class CrowdSpawnerCC : MonoBehaviour
             float spd = Mathf.Max(0.01f, Random.Range(curMinSpeed, curMaxSpeed) * laneSpeedMultiplier);
             c.InitializeSpeed(spd, true);
 
-            StartCoroutine(DespawnWhenOut(c));
-
             // Final Y adds the prefab's own baseYOffset after lane placement.
             float finalY = baseY + c.baseYOffset;
             c.SetLaneIndex(laneIndex);
@@ -346,6 +344,8 @@ public class CrowdSpawnerCC : MonoBehaviour
             // Activated last, after position, speed and lane are set, so OnEnable callbacks see
             // the final state.
             c.gameObject.SetActive(true);
+            // Started after activation; a watcher started on the inactive figure would end at once.
+            StartCoroutine(DespawnWhenOut(c));
             spawned++;
         }
 
