@@ -171,6 +171,9 @@ public static class Program
         foreach (SpriteRenderer sr in UnityEngine.Object.FindObjectsOfType<SpriteRenderer>())
             if (sr.enabled && sr.sprite != null && sr.GetComponentInParent<Canvas>() == null)
                 Console.WriteLine($"world {sr.name} at {sr.transform.position.x:0.00}, {sr.transform.position.y:0.00}");
+        foreach (AudioSource source in UnityEngine.Object.FindObjectsOfType<AudioSource>())
+            if (source.isPlaying)
+                Console.WriteLine($"playing {source.clip.name} on {source.name}{(source.loop ? ", looped" : string.Empty)}");
         Console.WriteLine("--");
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -138,6 +139,19 @@ public abstract class GameTest : IDisposable
         crowd.InitializeSpeed(speed, true);
         crowd.SetLaneIndex(lane);
         return crowd;
+    }
+
+    /// <summary>
+    /// Punches out Normal figures placed one after another in front of the player.
+    /// </summary>
+    protected static void KnockOutNormals(int count)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            Place(GameScene.NormalPrefab, -3.8f);
+            Press(Keyboard.current.spaceKey);
+            Wait(0.6f);
+        }
     }
 
     /// <summary>

@@ -175,12 +175,7 @@ public class JobTests : GameTest
     {
         Launch();
         StartQuietRun();
-        for (int i = 0; i < 2; i++)
-        {
-            Place(GameScene.NormalPrefab, -3.8f);
-            Press(Keyboard.current.spaceKey);
-            Wait(0.7f);
-        }
+        KnockOutNormals(2);
         Assert.Equal(2, ComboManager.Instance.ComboCount);
         Assert.Equal(2, Player.CrowdKoCount);
 
@@ -232,12 +227,7 @@ public class JobTests : GameTest
     {
         Launch();
         StartQuietRun();
-        for (int i = 0; i < 3; i++)
-        {
-            Place(GameScene.NormalPrefab, -3.8f);
-            Press(Keyboard.current.spaceKey);
-            Wait(0.6f);
-        }
+        KnockOutNormals(3);
         Assert.Equal("3 COMBO!\nSCORE x2", Shown("DistanceComboText"));
         Assert.Equal(100 + 100 + 200, ScoreManager.Instance.score);
         Wait(2.1f);
@@ -300,9 +290,7 @@ public class JobTests : GameTest
         {
             Launch();
             StartQuietRun();
-            Place(GameScene.NormalPrefab, -3.8f);
-            Press(Keyboard.current.spaceKey);
-            Wait(0.7f);
+            KnockOutNormals(1);
             Assert.Equal(100, ScoreManager.Instance.score);
             Assert.True(RunUntil(() => Stage.IsGameOverAwaitingRetry, 3f));
             Host.Step(Frame);
