@@ -77,8 +77,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -94,10 +92,8 @@ namespace UnityEngine
         }
 
         public Transform transform => transformComponent;
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => !destroyed && activeSelfFlag && (transformComponent.parentTransform == null || transformComponent.parentTransform.gameObject.activeInHierarchy);
-        public bool CompareTag(string value) => tag == value;
 
         public void SetActive(bool value)
         {
@@ -148,16 +144,13 @@ namespace UnityEngine
 
         public GameObject gameObject => ownerObject;
         public Transform transform => ownerObject.transformComponent;
-        public string tag { get => ownerObject.tag; set => ownerObject.tag = value; }
         public override string name { get => ownerObject.name; set => ownerObject.name = value; }
 
         public T GetComponent<T>() => ownerObject.GetComponent<T>();
-        public Component GetComponent(Type type) => ownerObject.GetComponent(type);
         public T[] GetComponents<T>() => ownerObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => ownerObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => ownerObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => ownerObject.GetComponentInParent<T>();
-        public bool CompareTag(string value) => ownerObject.tag == value;
     }
 
     public class Behaviour : Component

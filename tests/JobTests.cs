@@ -148,7 +148,7 @@ public class JobTests : GameTest
         CrowdController normal = Place(GameScene.NormalPrefab, -3.8f);
         Press(Keyboard.current.spaceKey);
         Wait(0.2f);
-        Assert.NotEqual(0f, normal.transform.rotation.zAngle);
+        Assert.NotEqual(0f, normal.transform.rotation.z);
         Assert.True(normal.transform.localScale.x < 1f);
         Wait(0.5f);
         Assert.False(normal.gameObject.activeSelf);
