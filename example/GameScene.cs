@@ -69,10 +69,10 @@ public static class GameScene
             stopSpawnDistance = 30f
         };
 
-        StageData stage1 = MakeStage("stage_1", "STAGE 1", 45f, 120f, goal, building, tree);
+        StageData stage1 = MakeStage("stage_1", "STAGE 1", 22f, 120f, goal, building, tree);
         stage1.crowd.crowdPrefabs = new[] { NormalPrefab };
 
-        StageData stage2 = MakeStage("stage_2", "STAGE 2", 45f, 130f, goal, tree, building);
+        StageData stage2 = MakeStage("stage_2", "STAGE 2", 25f, 130f, goal, tree, building);
         stage2.crowd.crowdPrefabs = new[] { NormalPrefab };
         stage2.lanes = new StageLaneSettings
         {
@@ -86,7 +86,7 @@ public static class GameScene
             }
         };
 
-        StageData stage3 = MakeStage("stage_3", "STAGE 3", 50f, 140f, goal, building, building, tree);
+        StageData stage3 = MakeStage("stage_3", "STAGE 3", 30f, 140f, goal, building, building, tree);
         stage3.crowd.crowdPrefabs = new[] { NormalPrefab, HeavyPrefab, HeavyPrefab };
         stage3.crowd.minInterval = 1f;
         stage3.crowd.maxInterval = 2f;

@@ -53,7 +53,7 @@ namespace UnityEngine
     /// </summary>
     public static class PlayerPrefs
     {
-        internal static string filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity-standin", "playerprefs.txt");
+        internal static string filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity-standin", "playerprefs.txt");
         static Dictionary<string, int> values;
 
         static Dictionary<string, int> Values

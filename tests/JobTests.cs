@@ -43,7 +43,7 @@ public class JobTests : GameTest
         Assert.True(Player.CurrentSpeed > 0f);
         Wait(2f);
         Assert.NotEmpty(ActiveCrowd());
-        Assert.Equal("43", Shown("TimerText"));
+        Assert.Equal("20", Shown("TimerText"));
     }
 
     [Fact]
@@ -102,11 +102,12 @@ public class JobTests : GameTest
         StartRun();
         Wait(1f);
         Assert.Equal("STAGE 1", Shown("StageText"));
-        Assert.Equal("44", Shown("TimerText"));
+        Assert.Equal("21", Shown("TimerText"));
         Assert.Matches(@"^GOALまで\n\u200711[0-9] m$", Shown("DistanceText"));
         Assert.Equal("時速 \u200718.0 km", Shown("DistanceDetailText"));
 
         TMP_Text distance = TextObject("DistanceText");
+        Host.Hold(Keyboard.current.leftShiftKey);
         Assert.True(RunUntil(() => Stage.GetRemainingDistance() < 10f && !Player.IsCrowdSlowed, 40f));
         Host.Step(Frame);
         Assert.Equal(Color.red, distance.color);
@@ -239,6 +240,7 @@ public class JobTests : GameTest
     {
         Launch();
         StartRun();
+        Host.Hold(Keyboard.current.leftShiftKey);
         Assert.True(RunUntil(() => Stage.GetRemainingDistance() <= 30f, 40f, () => Host.Press(Keyboard.current.spaceKey)));
         Host.Step(Frame);
         Assert.Contains("[CrowdSpawnerCC] SpawnLoop STOP", Log.ToString());
@@ -285,6 +287,7 @@ public class JobTests : GameTest
     [Fact]
     public void TimeOutShowsGameOverAndTapRetriesWithScoreReset()
     {
+        float timeLimit = GameScene.Stages[0].timeLimit;
         GameScene.Stages[0].timeLimit = 3f;
         try
         {
@@ -312,7 +315,7 @@ public class JobTests : GameTest
         }
         finally
         {
-            GameScene.Stages[0].timeLimit = 45f;
+            GameScene.Stages[0].timeLimit = timeLimit;
         }
     }
 
