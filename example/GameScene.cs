@@ -208,6 +208,8 @@ public static class GameScene
 
         CrowdSpawnerCC spawner = new GameObject("CrowdSpawner").AddComponent<CrowdSpawnerCC>();
         Host.Set(spawner, "fixedY", PlayerY);
+        // A curve field left unset in the inspector is serialized as an empty curve.
+        Host.Set(spawner, "difficultyCurve", new AnimationCurve());
 
         new GameObject("GoalStationStopper", typeof(GoalStationStopper));
         new GameObject("Midground", typeof(MidgroundScroller));

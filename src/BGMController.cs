@@ -7,6 +7,9 @@ public class BGMController : MonoBehaviour
 {
     public AudioSource audioSource;
 
+    float volumeBeforeFades;
+    int runningFades;
+
     void Start()
     {
         if (audioSource != null)
@@ -29,13 +32,16 @@ public class BGMController : MonoBehaviour
     }
     public void FadeOut(float duration = 2.0f)
     {
-        // Overlapping fades each capture their own start volume.
+        // Overlapping fades each lower from their own start volume, but all restore the volume
+        // from before the first of them.
         StartCoroutine(FadeOutCoroutine(duration));
     }
 
     System.Collections.IEnumerator FadeOutCoroutine(float duration)
     {
         float startVol = audioSource.volume;
+        if (runningFades++ == 0)
+            volumeBeforeFades = startVol;
         float time = 0;
 
         while (time < duration)
@@ -47,6 +53,7 @@ public class BGMController : MonoBehaviour
 
         audioSource.Stop();
         // Volume is restored after stopping so a later ResumeBGM plays at full level.
-        audioSource.volume = startVol;
+        audioSource.volume = volumeBeforeFades;
+        runningFades--;
     }
 }

@@ -221,9 +221,6 @@ public class CrowdSpawnerCC : MonoBehaviour
 
             if (enableBursts)
             {
-                // burstTimer advances by one frame's delta per spawn tick, not per frame, so
-                // bursts come later than burstEverySec of real time.
-                burstTimer += Time.deltaTime;
                 if (!inBurst && burstTimer >= burstEverySec)
                 {
                     inBurst = true;
@@ -255,20 +252,21 @@ public class CrowdSpawnerCC : MonoBehaviour
                 Debug.Log($"[CrowdSpawnerCC] Backpressure: active={active}/{maxActive}");
             }
 
-            // A burst ends when runTime crosses a multiple of burstDurationSec, so its real length
-            // depends on where it started within that cycle.
-            if (inBurst && (runTime % burstDurationSec) < Time.deltaTime)
+            // burstTimer restarts when a burst begins, so the burst ends at the first tick after
+            // burstDurationSec.
+            if (inBurst && burstTimer >= burstDurationSec)
                 inBurst = false;
 
             float wait = Random.Range(curMinInterval, curMaxInterval);
             float elapsed = 0f;
-            // runTime advances only while waiting here, so difficulty stops while the loop is
-            // stopped.
+            // runTime and burstTimer advance only while waiting here, so difficulty and bursts
+            // stop while the loop is stopped.
             while (elapsed < wait)
             {
                 float dt = Time.deltaTime;
                 elapsed += dt;
                 runTime += dt;
+                burstTimer += dt;
                 yield return null;
             }
         }
@@ -480,13 +478,15 @@ public class CrowdSpawnerCC : MonoBehaviour
     {
         if (loopCo != null) StopCoroutine(loopCo);
         loopCo = null;
+        isActive = false;
         if (verbose) Debug.Log("[CrowdSpawnerCC] OnDisable: loop stopped");
     }
 
     void Start()
     {
-        // Default curve eases from 0 to 1; applied in Start, after Awake, before the loop starts.
-        if (difficultyCurve == null)
+        // An unset or empty curve gets the default, which eases from 0 to 1; applied in Start, after
+        // Awake, before the loop starts.
+        if (difficultyCurve == null || difficultyCurve.length == 0)
             difficultyCurve = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
 
         runTime = 0f;

@@ -260,7 +260,8 @@ public class DistanceUI : MonoBehaviour
         comboText.raycastTarget = false;
         comboText.textWrappingMode = TextWrappingModes.NoWrap;
         comboText.overflowMode = TextOverflowModes.Overflow;
-        comboText.text = string.Empty;
+        // Keeps the line last written, since SetComboText skips unchanged strings.
+        comboText.text = lastComboText;
 
         RectTransform comboRect = comboText.rectTransform;
         comboRect.anchorMin = mainRect.anchorMin;

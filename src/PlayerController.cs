@@ -476,6 +476,7 @@ public class PlayerController : MonoBehaviour
         CancelPunchRecovery(true);
         RestoreDefaultVisual();
         canMove = true;
+        isGoalRunning = false;
             crowdPunchGapTimer = 0f;
             crowdContactLingerTimer = 0f;
             whiffSlowTimer = 0f;

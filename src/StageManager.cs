@@ -965,6 +965,8 @@ public class StageManager : MonoBehaviour
         // scene's Awake then picks it up through ResolveCurrentStage.
         resumeStageSequence = true;
         SaveStageProgress();
+        // A reload within the session offers no resume choice; a later pause or quit marks it again.
+        ClearResumeChoicePending();
 
         string sceneName = SceneManager.GetActiveScene().name;
         SceneManager.LoadScene(sceneName);
@@ -1022,6 +1024,8 @@ public class StageManager : MonoBehaviour
         // Saves before reloading, so the reloaded scene resumes on the same stage, not the
         // configured start.
         SaveStageProgress();
+        // As on a stage advance, the reloaded scene offers no resume choice.
+        ClearResumeChoicePending();
         SceneManager.LoadScene(SceneManager.GetActiveScene().name);
     }
 
@@ -2213,6 +2217,8 @@ public class StageManager : MonoBehaviour
         }
 
         ClearSavedStageProgress();
+        // The run is over, so a pause or quit on this screen saves stage 1 and marks no resume.
+        persistedStageIndex = 0;
 
         GoalStationStopper goal = FindObjectOfType<GoalStationStopper>(true);
         if (goal != null)

@@ -214,10 +214,15 @@ namespace UnityEngine
         float endValue;
 
         /// <summary>
+        /// The number of keys: none for a new curve, two from EaseInOut.
+        /// </summary>
+        public int length { get; private set; }
+
+        /// <summary>
         /// Two keys with flat tangents, so the value eases in and out between them.
         /// </summary>
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve { startTime = timeStart, startValue = valueStart, endTime = timeEnd, endValue = valueEnd };
+            new AnimationCurve { startTime = timeStart, startValue = valueStart, endTime = timeEnd, endValue = valueEnd, length = 2 };
 
         public float Evaluate(float time)
         {

@@ -116,7 +116,17 @@ public class JobTests : GameTest
     [Fact]
     public void CrowdsSpawnInLanesAtTheRightEdgeAndLeavePastTheLeft()
     {
-        Launch(testStartStage: 2);
+        StageCrowdSettings crowdSettings = GameScene.Stages[1].crowd;
+        float burstEverySec = crowdSettings.burstEverySec;
+        crowdSettings.burstEverySec = 5f;
+        try
+        {
+            Launch(testStartStage: 2);
+        }
+        finally
+        {
+            crowdSettings.burstEverySec = burstEverySec;
+        }
         StartRun();
         float[] laneYs = { -1.1f, -2f, -2.9f };
         bool seenOnLeft = false;
@@ -139,6 +149,11 @@ public class JobTests : GameTest
         Assert.True(seenOnLeft);
         Assert.Contains("Spawn tick: k=1.00", Log.ToString());
         Assert.Equal(3, lanesSeen.Count);
+
+        // Bursts come every 5 s of run time and end within their 1.2 s.
+        string bursts = string.Concat(System.Text.RegularExpressions.Regex.Matches(Log.ToString(), @"burst=(True|False)").Select(m => m.Groups[1].Value[0]));
+        Assert.True(System.Text.RegularExpressions.Regex.Matches(bursts, "FT").Count >= 3, bursts);
+        Assert.DoesNotContain("TTTT", bursts);
     }
 
     [Fact]
@@ -229,7 +244,12 @@ public class JobTests : GameTest
         Launch();
         StartQuietRun();
         KnockOutNormals(3);
-        Assert.Equal("3 COMBO!\nSCORE x2", Shown("DistanceComboText"));
+        // At 240 fps the combo line stays the same over consecutive frames.
+        for (int i = 0; i < 30; i++)
+        {
+            Host.Step(1f / 240f);
+            Assert.Equal("3 COMBO!\nSCORE x2", Shown("DistanceComboText"));
+        }
         Assert.Equal(100 + 100 + 200, ScoreManager.Instance.score);
         Wait(2.1f);
         Assert.Equal(string.Empty, Shown("DistanceComboText"));
@@ -249,6 +269,10 @@ public class JobTests : GameTest
         float stationX = station.position.x;
         Assert.True(RunUntil(() => Stage.GoalReached, 10f));
         Assert.True(station.position.x < stationX);
+        // A run started again on the same player takes input again.
+        Player.StartRun();
+        Press(Keyboard.current.digit1Key);
+        Assert.True(Player.GetComponent<Animator>().GetBool("punch"));
         int score = ScoreManager.Instance.score;
         Assert.True(score > 0);
 
