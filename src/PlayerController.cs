@@ -353,9 +353,9 @@ public class PlayerController : MonoBehaviour
         punchSequenceId++;
 
         // Int overload of Random.Range excludes the upper bound, so the type is 0 or 1.
-        int t = Random.Range(0, 2);
-        anim.SetInteger(animPunchTypeHash, t);
-        if (verbose) Debug.Log($"[PlayerController] Punch input -> set {punchTypeParam}={t}, now={anim.GetInteger(animPunchTypeHash)}");
+        int punchType = Random.Range(0, 2);
+        anim.SetInteger(animPunchTypeHash, punchType);
+        if (verbose) Debug.Log($"[PlayerController] Punch input -> set {punchTypeParam}={punchType}, now={anim.GetInteger(animPunchTypeHash)}");
 
         // Stops the previous punch's recovery and hitbox window so they cannot restore the run
         // pose or close the new hitbox early.
@@ -530,18 +530,6 @@ public class PlayerController : MonoBehaviour
 
         float effectiveMax = Mathf.Max(0f, stageCrowdKoBoostMax);
         crowdKoBoost = Mathf.Min(effectiveMax, crowdKoBoost + boostToAdd);
-
-        // This target speed is computed only for comparison and is not stored.
-        float targetSpeed = baseSpeed;
-        if (Keyboard.current?.leftShiftKey.isPressed == true || Keyboard.current?.rightShiftKey?.isPressed == true)
-            targetSpeed *= sprintMultiplier;
-        targetSpeed += crowdKoBoost;
-
-        if (crowded)
-        {
-            float contactMultiplier = IsCrowdHeavySlowed ? crowdHeavySlowMultiplier : crowdSlowMultiplier;
-            targetSpeed *= contactMultiplier;
-        }
 
         if (verbose)
             Debug.Log($"[PlayerController] Crowd KO boost -> type={crowdType}, +{boostToAdd:0.00}, total={crowdKoBoost:0.00}, koCount={crowdKoCount}, crowded={crowded}");
