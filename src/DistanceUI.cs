@@ -125,7 +125,7 @@ public class DistanceUI : MonoBehaviour
             comboLine = $"<color=#{comboColorHex}><size=118%>{ComboManager.Instance.ComboCount} COMBO!</size>{comboScoreText}</color>";
         }
 
-        string distanceLabel = $"GOALまで";
+        string distanceLabel = "GOALまで";
         string distanceValue = remainingInt.ToString().PadLeft(4, FigureSpace);
         string distanceValueLine = $"<size=115%><mspace=0.7em>{distanceValue}</mspace> m</size>";
 
@@ -350,8 +350,7 @@ public class DistanceUI : MonoBehaviour
                 Destroy(child.gameObject);
         }
 
-        if (comboText != null)
-            comboText = null;
+        comboText = null;
 
         lastComboText = string.Empty;
     }
