@@ -67,8 +67,7 @@ public class StageCrowdSettings
     public float koExtraBatchPerKill = 0.2f;
     public float playerKoBoostGainMultiplier = 1f;
     /// <summary>
-    /// A value of zero or less presumably means no override, but the code that reads this field is
-    /// not shown.
+    /// A value of zero or less means no override, so the player's own crowdKoBoostMax applies.
     /// </summary>
     public float playerKoBoostMaxOverride = 0f;
 
